@@ -196,8 +196,10 @@ namespace usb_loader_host
 
             String resourceName = assembly.GetName().Name + ".rom.hex";
             Stream stream = assembly.GetManifestResourceStream(resourceName);
-            StreamReader reader = new StreamReader(stream);
-            BinBuffer = ConvertToBin(reader.ReadToEnd());
+            using (StreamReader reader = new StreamReader(stream))
+            {
+                BinBuffer = ConvertToBin(reader.ReadToEnd());
+            }
             btn_boot.Enabled = true;
             btn_app.Enabled = false;
             DownLoad.Enabled = true;
@@ -845,9 +847,10 @@ namespace usb_loader_host
 
             String resourceName = assembly.GetName().Name + ".loader.hex";
             Stream stream = assembly.GetManifestResourceStream(resourceName);
-            StreamReader reader = new StreamReader(stream);
-            BinBuffer = ConvertToBin(reader.ReadToEnd());
-            FileLoaded = true;
+            using (StreamReader reader = new StreamReader(stream))
+            {
+                BinBuffer = ConvertToBin(reader.ReadToEnd());
+            }
             btn_boot.Enabled = false;
             btn_app.Enabled = true;
             DownLoad.Enabled = true;

@@ -79,7 +79,7 @@ namespace usb_loader_host
             this.btn_app.Text = "Load App File";
             this.btn_app.UseVisualStyleBackColor = true;
             this.btn_app.Visible = false;
-            this.btn_app.Click += new System.EventHandler(this.buttonCheckDevice_Click);
+            this.btn_app.Click += new System.EventHandler(this.btn_app_Click);
             // 
             // PacketCounter
             // 

@@ -204,7 +204,7 @@ namespace usb_loader_host
             btn_app.Enabled = false;
             DownLoad.Enabled = true;
         }
-        private void buttonCheckDevice_Click(object sender, EventArgs e)
+        private void btn_app_Click(object sender, EventArgs e)
         {
             loadApp();
         }

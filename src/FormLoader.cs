@@ -728,7 +728,7 @@ namespace usb_loader_host
             char chr = ' ';
             int hexptr = 0;
             int binptr = 0;
-            int vectorlen = 0;
+            int baseAdd = 0;
             int type,add=0;
             // The fill with 0xFF makes unused addresses look like erased flash.
             byte[] tmp = new byte[512 * 1024];
@@ -764,8 +764,8 @@ namespace usb_loader_host
                     if(type == 4)
                     {
                         line = HexFile.Substring(hexptr, 4);
-                        vectorlen = int.Parse(line, System.Globalization.NumberStyles.HexNumber);
-                        vectorlen <<= 16;
+                        baseAdd = int.Parse(line, System.Globalization.NumberStyles.HexNumber);
+                        baseAdd <<= 16;
                         hexptr += 4;
                     }
                     else if (type == 0)
@@ -776,7 +776,7 @@ namespace usb_loader_host
                             hexptr += 2;
                             // Any data byte below 0x08004000 rejects the whole file. The partly
                             // filled buffer is still returned, but with FileLoaded false.
-                            if (vectorlen + add < 0x08004000)
+                            if (baseAdd + add < 0x08004000)
                             {
                             MessageBox.Show("Not STM32 Hex File");
                             FileLoaded = false;
@@ -785,7 +785,7 @@ namespace usb_loader_host
                             // The buffer index is the absolute address minus 0x08004000, so the
                             // image at 0x08004000 lands at index 0. Gaps between records stay 0xFF
                             // from the fill above.
-                            tmp[vectorlen + add-0x08004000] = (byte)int.Parse(line, System.Globalization.NumberStyles.HexNumber);
+                            tmp[baseAdd + add-0x08004000] = (byte)int.Parse(line, System.Globalization.NumberStyles.HexNumber);
                             add++;
                         }
 
@@ -795,7 +795,7 @@ namespace usb_loader_host
                         // binptr is one past the last byte of this record. max_add tracks the
                         // highest such end, not the sum of record lengths, so gaps count toward
                         // the length.
-                        binptr = vectorlen + add - 0x08004000;
+                        binptr = baseAdd + add - 0x08004000;
                         if (max_add < binptr) max_add = binptr;
                         
                     }

@@ -826,10 +826,10 @@ namespace usb_loader_host
         {
             char lo, hi;
             string str = null;
-            lo = hexchar[(data >> 4) & 0x0f];
-            hi = hexchar[data & 0x0f];
-            str = str + lo;
+            hi = hexchar[(data >> 4) & 0x0f];
+            lo = hexchar[data & 0x0f];
             str = str + hi;
+            str = str + lo;
             return str;
         }
 
